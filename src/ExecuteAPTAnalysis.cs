@@ -1,6 +1,6 @@
 using System;
+using Zensaro.Core.Common;
 using Zensaro.AnalysisInterop;
-using Zensaro.AnalysisInterop.SocketEngineInterop;
 
 namespace Zensaro.WorkflowFramework
 {
@@ -23,7 +23,7 @@ namespace Zensaro.WorkflowFramework
         {
             // Reset on every run so that an abort from an earlier run does not cancel this one.
             m_continueProcessing = true;
-            SocketInterop st = new SocketInterop();
+            NewSocketInterop st = new NewSocketInterop();
             bool processComplete = st.Analyze(jobOrderFilePath,
                     aptLogFilePath,
                     AddMessage,
