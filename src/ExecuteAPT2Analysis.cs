@@ -27,10 +27,8 @@ namespace Zensaro.WorkflowFramework
         /// <returns>The execution status at the end of analysis.  (Success or Failure)</returns>
         protected override ExecutionStatus RunAnalysis(string jobOrderFilePath, string executablePath, string aptLogFilePath)
         {
-            // Resets the per-run state so flags left by an earlier abort do not carry into this
-            // run.
-            _aborted = false;
-            _forceKill = false;
+            // The abort flags are not reset here: an engine runs one job, and AbortJob may come
+            // before the worker reaches this point.
             _process = null;
             Socket socket = null;
 

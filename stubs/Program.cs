@@ -11,6 +11,9 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
+        // The engines start the tool with no window, so Ctrl+C in the workflow's console is not
+        // its to take; on Linux it shares the process group and would get it.
+        Console.CancelKeyPress += (sender, e) => e.Cancel = true;
         var options = new Dictionary<string, string>();
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
