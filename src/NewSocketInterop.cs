@@ -25,6 +25,7 @@ namespace Zensaro.WorkflowFramework
             TcpListener server = null;
             Process AnalysisProcess = null;
             SocketInteropArgs socketInteropArgs = null;
+            IAsyncResult accept = null;
 
             try
             {
@@ -39,7 +40,7 @@ namespace Zensaro.WorkflowFramework
 
                 // The accept is started before the process so that the tool's connection finds a
                 // listener already waiting.
-                server.BeginAcceptTcpClient(new AsyncCallback(OnTcpClientAcceptedCallback), socketInteropArgs);
+                accept = server.BeginAcceptTcpClient(new AsyncCallback(OnTcpClientAcceptedCallback), socketInteropArgs);
 
                 addStatusMessage("Waiting for connection");
 
@@ -65,6 +66,13 @@ namespace Zensaro.WorkflowFramework
                 {
                     // Cleared so the reader loop stops once it has drained the remaining bytes.
                     socketInteropArgs.IsProcessRunning = false;
+                }
+                if (accept != null && (accept.IsCompleted || server.Pending()))
+                {
+                    // The tool connected: its messages are read to the end before the listener
+                    // stops, which would drop a connection not yet accepted, and before Analyze
+                    // returns.
+                    socketInteropArgs.ReaderFinished.WaitOne();
                 }
                 if (server != null)
                 {
@@ -140,6 +148,7 @@ namespace Zensaro.WorkflowFramework
                 catch
                 {
                 }
+                args.ReaderFinished.Set();
             }
         }
 
@@ -157,6 +166,7 @@ namespace Zensaro.WorkflowFramework
             public readonly TerminateProgress TerminateProgressHandler;
 
             public bool IsProcessRunning { get; set; }
+            public readonly System.Threading.ManualResetEvent ReaderFinished = new System.Threading.ManualResetEvent(false);
 
             public SocketInteropArgs(TcpListener server, string jobOrderFile, string logFile, AddStatusMessage addStatusMessage,
                         SetProgressCount setProgressCount,
@@ -249,7 +259,12 @@ namespace Zensaro.WorkflowFramework
                 }
                 else if (valueText == "STEP")
                 {
-                    args.StepProgressHandler();
+                    // A false return asks the analysis to stop: the reader loop catches this and
+                    // closes the connection.
+                    if (!args.StepProgressHandler())
+                    {
+                        throw new OperationCanceledException();
+                    }
                 }
                 else if (valueText == "END")
                 {
@@ -257,7 +272,10 @@ namespace Zensaro.WorkflowFramework
                 }
                 else if (messageText != null)
                 {
-                    args.AddStatusMessageHandler(messageText);
+                    if (!args.AddStatusMessageHandler(messageText))
+                    {
+                        throw new OperationCanceledException();
+                    }
                 }
             }
         }
