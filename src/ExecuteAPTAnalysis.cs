@@ -21,8 +21,6 @@ namespace Zensaro.WorkflowFramework
         /// <returns>The execution status at the end of analysis.  (Success or Failure)</returns>
         protected override ExecutionStatus RunAnalysis(string jobOrderFilePath, string executablePath, string aptLogFilePath)
         {
-            // Reset on every run so that an abort from an earlier run does not cancel this one.
-            m_continueProcessing = true;
             NewSocketInterop st = new NewSocketInterop();
             bool processComplete = st.Analyze(jobOrderFilePath,
                     aptLogFilePath,
@@ -117,7 +115,11 @@ namespace Zensaro.WorkflowFramework
 
         #region Declarations
 
-        private bool m_continueProcessing;
+        /// <summary>
+        /// Set at construction, not in RunAnalysis, so that an AbortJob made before the worker
+        /// starts is kept.
+        /// </summary>
+        private bool m_continueProcessing = true;
         /// <summary>
         /// Prefix length plus one, to skip the separator that follows the prefix.
         /// </summary>
