@@ -1,5 +1,4 @@
 using Zensaro.Core.Common;
-using Zensaro.WorkflowFramework;
 
 namespace Zensaro.WorkflowFramework.Tests
 {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Zensaro.Core.Common;
-using Zensaro.WorkflowFramework;
 
 namespace Zensaro.WorkflowFramework.Tests
 {
