@@ -110,6 +110,7 @@ namespace Zensaro.WorkflowFramework
             {
                 client = args.Server.EndAcceptTcpClient(ar);
                 args.AddStatusMessageHandler("Connection Found");
+                byte[] pending = new byte[0];
 
                 // Keeps reading while data remains, or while the process runs and the client is
                 // connected; the one-millisecond sleep keeps the loop from spinning.
@@ -120,9 +121,13 @@ namespace Zensaro.WorkflowFramework
                         if (client.Available > 0)
                         {
                             var stream = client.GetStream();
-                            var bytes = new byte[client.ReceiveBufferSize];
-                            int length = stream.Read(bytes, 0, client.ReceiveBufferSize);
-                            ProcessMessages(args, bytes, 0, length);
+                            // The bytes of a frame cut off at the end of the last read go first.
+                            var bytes = new byte[pending.Length + client.ReceiveBufferSize];
+                            Array.Copy(pending, bytes, pending.Length);
+                            int length = pending.Length + stream.Read(bytes, pending.Length, client.ReceiveBufferSize);
+                            int processed = ProcessMessages(args, bytes, 0, length);
+                            pending = new byte[length - processed];
+                            Array.Copy(bytes, processed, pending, 0, pending.Length);
                         }
 
                         System.Threading.Thread.Sleep(1);
@@ -183,22 +188,21 @@ namespace Zensaro.WorkflowFramework
             }
         }
 
-        private static void ProcessMessages(SocketInteropArgs args, byte[] bytes, int startIndex, int totalLength)
+        private static int ProcessMessages(SocketInteropArgs args, byte[] bytes, int startIndex, int totalLength)
         {
             // Each frame is a 20-byte header, with a 4-byte length in machine byte order at its
             // start, then the text. Example: a length of 10 makes the next frame start 30 bytes
-            // on.
+            // on. Returns where the bytes not yet processed start.
             if (startIndex + 20 < totalLength)
             {
                 byte[] lengthByts = new byte[4];
                 Array.Copy(bytes, startIndex, lengthByts, 0, 4);
                 int messageLength = BitConverter.ToInt32(lengthByts, 0);
 
-                // A frame cut off at the end of a read throws; the reader loop catches this and
-                // stops reading.
+                // A frame cut off at the end of a read is left for the next read.
                 if (startIndex + 20 + messageLength > totalLength)
                 {
-                    throw new System.Exception("Partial Message Detected");
+                    return startIndex;
                 }
 
                 byte[] messageBytes = new byte[messageLength];
@@ -209,8 +213,9 @@ namespace Zensaro.WorkflowFramework
                 InterprertMessage(args, message);
 
                 // Recursion handles several frames in one read, one call per frame.
-                ProcessMessages(args, bytes, startIndex + 20 + messageLength, totalLength);
+                return ProcessMessages(args, bytes, startIndex + 20 + messageLength, totalLength);
             }
+            return startIndex;
         }
 
         private static void InterprertMessage(SocketInteropArgs args, string s)

@@ -94,7 +94,11 @@ internal static class Program
             byte[] frame = new byte[20 + textBytes.Length];
             BitConverter.GetBytes(textBytes.Length).CopyTo(frame, 0);
             textBytes.CopyTo(frame, 20);
-            stream.Write(frame, 0, frame.Length);
+            // The header and the text go out a moment apart, so the engine gets the frame in
+            // two reads, as a stream socket may hand it over anyway.
+            stream.Write(frame, 0, 20);
+            Thread.Sleep(10);
+            stream.Write(frame, 20, frame.Length - 20);
         }
 
         List<string> inputs = ReadInputFiles(options["--xml-file"]);
