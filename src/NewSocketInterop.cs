@@ -84,15 +84,20 @@ namespace Zensaro.WorkflowFramework
                     {
                     }
                 }
-                if (AnalysisProcess != null && !AnalysisProcess.HasExited)
+                if (AnalysisProcess != null)
                 {
                     try
                     {
-                        AnalysisProcess.Kill();
+                        // HasExited throws when the process never started.
+                        if (!AnalysisProcess.HasExited)
+                        {
+                            AnalysisProcess.Kill();
+                        }
                     }
                     catch
                     {
                     }
+                    AnalysisProcess.Dispose();
                 }
             }
             

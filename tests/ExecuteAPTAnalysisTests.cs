@@ -85,5 +85,21 @@ namespace Zensaro.WorkflowFramework.Tests
             Assert.Equal(1, ends);
             Assert.Contains(messages, message => message.StartsWith("APT-Update:c.txt: 3 lines, written to CYCHP file "));
         }
+
+        [Fact]
+        public void Analyze_ToolThatCannotStart_ReturnsFalse()
+        {
+            // Only this class starts the tool by name, and its tests run one at a time.
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, path.Split(Path.PathSeparator).Where(folder => !File.Exists(Path.Combine(folder, "AnalysisToolStub")))));
+            try
+            {
+                Assert.False(new NewSocketInterop().Analyze(JobRun.WriteJobOrder(new[] { "c.txt" }), null, message => true, (count, message) => { }, () => true, () => { }));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
     }
 }
