@@ -215,7 +215,7 @@ namespace Zensaro.WorkflowFramework
 
                 string message = Encoding.ASCII.GetString(messageBytes);
 
-                InterprertMessage(args, message);
+                InterpretMessage(args, message);
 
                 // Recursion handles several frames in one read, one call per frame.
                 return ProcessMessages(args, bytes, startIndex + 20 + messageLength, totalLength);
@@ -223,7 +223,7 @@ namespace Zensaro.WorkflowFramework
             return startIndex;
         }
 
-        private static void InterprertMessage(SocketInteropArgs args, string s)
+        private static void InterpretMessage(SocketInteropArgs args, string s)
         {
             // Escaped commas are swapped for a placeholder before the split on ',' and put back in
             // MSG afterwards; the placeholder is not restored in other fields.
