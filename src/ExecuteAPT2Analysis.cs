@@ -113,8 +113,7 @@ namespace Zensaro.WorkflowFramework
                         {
                             // Leading [ indicates that there are supported metadata associated with the message, and bracketed list of keys.
                             messageText = message.Substring(closeIndex + 1, message.Length - closeIndex - 1);
-                            string[] metadata = message.Substring(1, closeIndex - 1).Split(',');
-                            messageTypes = metadata;
+                            messageTypes = message.Substring(1, closeIndex - 1).Split(',');
                         }
                         else
                         {

@@ -63,8 +63,7 @@ namespace Zensaro.WorkflowFramework
             // Cyto analysis outputs CYCHP file for copy number analysis and LOH analysis. So we modify the string to say results files.
             if (message.Contains(Resource.CYCHPOutput))
             {
-                string newMessage = message.Replace(Resource.CYCHPOutput, Resource.ResultsFileOutput);
-                message = newMessage;
+                message = message.Replace(Resource.CYCHPOutput, Resource.ResultsFileOutput);
             }
 
             // Update messages have their prefix and the character after it removed; one no longer

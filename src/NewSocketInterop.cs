@@ -200,9 +200,7 @@ namespace Zensaro.WorkflowFramework
             // on. Returns where the bytes not yet processed start.
             if (startIndex + 20 < totalLength)
             {
-                byte[] lengthByts = new byte[4];
-                Array.Copy(bytes, startIndex, lengthByts, 0, 4);
-                int messageLength = BitConverter.ToInt32(lengthByts, 0);
+                int messageLength = BitConverter.ToInt32(bytes, startIndex);
 
                 // A frame cut off at the end of a read is left for the next read.
                 if (startIndex + 20 + messageLength > totalLength)
@@ -210,10 +208,7 @@ namespace Zensaro.WorkflowFramework
                     return startIndex;
                 }
 
-                byte[] messageBytes = new byte[messageLength];
-                Array.Copy(bytes, startIndex + 20, messageBytes, 0, messageLength);
-
-                string message = Encoding.ASCII.GetString(messageBytes);
+                string message = Encoding.ASCII.GetString(bytes, startIndex + 20, messageLength);
 
                 InterpretMessage(args, message);
 
